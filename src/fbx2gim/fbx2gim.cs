@@ -130,24 +130,24 @@ static class Fbx2Gim
       void Index(Assimp.Node n) { byName[n.Name] = n; foreach (var c in n.Children) Index(c); }
       Index(mot.RootNode);
       // Je Knochen der Weg in der Bewegung bis hinauf zum Eltern-Knochen des Modells
-      List<Assimp.Node>?[] bends = new List<Assimp.Node>?[nodes.Count];
+      List<Assimp.Node>?[] chains = new List<Assimp.Node>?[nodes.Count];
       int found = 0;
       for (int j = 0; j < nodes.Count; j++)
         if (byName.TryGetValue(nodes[j].Name, out var motionNode))
         {
           string? shared = parents[j] >= 0 ? nodes[parents[j]].Name : null;
-          var path2 = new List<Assimp.Node>();
-          for (var n = motionNode; n != null && n.Name != shared && n != mot.RootNode; n = n.Parent) path2.Add(n);
-          bends[j] = path2;
+          var chain = new List<Assimp.Node>();
+          for (var n = motionNode; n != null && n.Name != shared && n != mot.RootNode; n = n.Parent) chain.Add(n);
+          chains[j] = chain;
           found++;
         }
-      var storedAt = new float[nodes.Count][];
+      var motionRest = new float[nodes.Count][];
       for (int j = 0; j < nodes.Count; j++)
-        if (bends[j] != null)
+        if (chains[j] != null)
         {
-          var gone = System.Numerics.Matrix4x4.Identity;
-          foreach (var n in bends[j]!) gone *= ToN(n.Transform);
-          storedAt[j] = Trs(gone);
+          var chained = System.Numerics.Matrix4x4.Identity;
+          foreach (var n in chains[j]!) chained *= ToN(n.Transform);
+          motionRest[j] = Trs(chained);
         }
       float[][] fr = new float[frames][];
       for (int f = 0; f < frames; f++)
@@ -157,20 +157,20 @@ static class Fbx2Gim
         for (int j = 0; j < nodes.Count; j++)
         {
           var o = rest[j];
-          if (bends[j] != null)
+          if (chains[j] != null)
           {
             // Drehung aus der Bewegung; die Wurzel nimmt auch die Verschiebung,
             // auf die Höhe des Modells umgerechnet
-            var gone = System.Numerics.Matrix4x4.Identity;
-            foreach (var n in bends[j]!)
-              gone *= channels.TryGetValue(n.Name, out var ch)
+            var chained = System.Numerics.Matrix4x4.Identity;
+            foreach (var n in chains[j]!)
+              chained *= channels.TryGetValue(n.Name, out var ch)
                 ? Mat(Sample(ch, tm, Trs(ToN(n.Transform)))) : ToN(n.Transform);
-            var now = Trs(gone);
+            var now = Trs(chained);
             o = (float[])rest[j].Clone();
             o[3] = now[3]; o[4] = now[4]; o[5] = now[5]; o[6] = now[6];
             if (parents[j] < 0)
             {
-              var was = storedAt[j];
+              var was = motionRest[j];
               float scale = MathF.Abs(was[1]) > 1e-6f ? rest[j][1] / was[1] : 1f;
               for (int a = 0; a < 3; a++) o[a] = rest[j][a] + (now[a] - was[a]) * scale;
             }
