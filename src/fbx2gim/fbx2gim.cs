@@ -293,9 +293,9 @@ static class Fbx2Gim
     }
     else
     {
-      var help = Load(painted).Meshes.OrderByDescending(x => x.VertexCount).First();
-      verts = [.. help.Vertices.Select(v => new System.Numerics.Vector3(v.X, v.Y, v.Z))];
-      cols = [.. help.VertexColorChannels[0].Select(c => new byte[] { B(c.R), B(c.G), B(c.B), 255 })];
+      var paintedMesh = Load(painted).Meshes.OrderByDescending(x => x.VertexCount).First();
+      verts = [.. paintedMesh.Vertices.Select(v => new System.Numerics.Vector3(v.X, v.Y, v.Z))];
+      cols = [.. paintedMesh.VertexColorChannels[0].Select(c => new byte[] { B(c.R), B(c.G), B(c.B), 255 })];
     }
     var a = Normalize(pos);
     var b = Normalize(verts);
@@ -315,10 +315,10 @@ static class Fbx2Gim
       int best = -1;
       float bd = float.MaxValue;
       for (int d = 1; d <= 8 && best < 0; d++)
-        for (int dy = -d; dy <= d; dy++)
-          for (int dz = -d; dz <= d; dz++)
-            for (int dx = -d; dx <= d; dx++)
-              if (grid.TryGetValue((cx + dy, cy + dz, cz + dx), out var list))
+        for (int dx = -d; dx <= d; dx++)
+          for (int dy = -d; dy <= d; dy++)
+            for (int dz = -d; dz <= d; dz++)
+              if (grid.TryGetValue((cx + dx, cy + dy, cz + dz), out var list))
                 foreach (int j in list)
                 {
                   float dd = System.Numerics.Vector3.DistanceSquared(a[i], b[j]);
