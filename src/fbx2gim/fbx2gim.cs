@@ -213,7 +213,7 @@ static class Fbx2Gim
       foreach (var (name, fr) in clips)
       {
         w.Write(name);
-        w.Write((float)FPS);
+        w.Write(FPS);
         w.Write(fr.Length);
         foreach (var row in fr) foreach (float f in row) w.Write(f);
       }
