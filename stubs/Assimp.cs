@@ -15,12 +15,12 @@ namespace Assimp
     public void SetConfig(Configs.FBXPreservePivotsConfig config) => pivots = config.Value;
     public Scene ImportFile(string path, PostProcessSteps steps)
     {
-      nint store = N.aiCreatePropertyStore();
-      N.aiSetImportPropertyInteger(store, "IMPORT_FBX_PRESERVE_PIVOTS", pivots ? 1 : 0);
-      nint p = N.aiImportFileExWithProperties(path, (uint)steps, 0, store);
-      N.aiReleasePropertyStore(store);
-      if (p == 0) throw new InvalidDataException($"{path}: {Marshal.PtrToStringUTF8(N.aiGetErrorString())}");
-      try { return new Scene(p); } finally { N.aiReleaseImport(p); }
+      nint store = Native.aiCreatePropertyStore();
+      Native.aiSetImportPropertyInteger(store, "IMPORT_FBX_PRESERVE_PIVOTS", pivots ? 1 : 0);
+      nint p = Native.aiImportFileExWithProperties(path, (uint)steps, 0, store);
+      Native.aiReleasePropertyStore(store);
+      if (p == 0) throw new InvalidDataException($"{path}: {Marshal.PtrToStringUTF8(Native.aiGetErrorString())}");
+      try { return new Scene(p); } finally { Native.aiReleaseImport(p); }
     }
   }
 
@@ -36,11 +36,11 @@ namespace Assimp
     public int AnimationCount => Animations.Length;
     internal Scene(nint p)
     {
-      RootNode = new Node(N.P(p, 8), null);
-      Meshes = N.All(p, 16, m => new Mesh(m));
-      Materials = N.All(p, 32, m => new Material(m));
-      Animations = N.All(p, 48, a => new Animation(a));
-      Textures = N.All(p, 64, t => new EmbeddedTexture(t));
+      RootNode = new Node(Native.P(p, 8), null);
+      Meshes = Native.All(p, 16, m => new Mesh(m));
+      Materials = Native.All(p, 32, m => new Material(m));
+      Animations = Native.All(p, 48, a => new Animation(a));
+      Textures = Native.All(p, 64, t => new EmbeddedTexture(t));
     }
   }
 
@@ -52,10 +52,10 @@ namespace Assimp
     public Node[] Children;
     internal Node(nint p, Node? parent)
     {
-      Name = N.S(p, 0);
-      Transform = N.At<Matrix4x4>(p, 1028);
+      Name = Native.S(p, 0);
+      Transform = Native.At<Matrix4x4>(p, 1028);
       Parent = parent;
-      Children = N.All(p, 1104, c => new Node(c, this));
+      Children = Native.All(p, 1104, c => new Node(c, this));
     }
   }
 
@@ -77,16 +77,16 @@ namespace Assimp
     public int[] GetIndices() => [.. Faces.SelectMany(f => f.Indices)];
     internal Mesh(nint p)
     {
-      int n = N.I(p, 4);
-      nint faces = N.P(p, 208);
-      Name = N.S(p, 236);
-      Vertices = N.A<Vector3D>(N.P(p, 16), n);
-      Normals = N.A<Vector3D>(N.P(p, 24), n);
-      VertexColorChannels = [.. Enumerable.Range(0, 8).Select(i => N.A<Color4D>(N.P(p, 48 + i * 8), n))];
-      TextureCoordinateChannels = [.. Enumerable.Range(0, 8).Select(i => N.A<Vector3D>(N.P(p, 112 + i * 8), n))];
-      Faces = [.. Enumerable.Range(0, N.I(p, 8)).Select(i => new Face(N.A<int>(N.P(faces + i * 16, 8), N.I(faces + i * 16, 0))))];
-      Bones = N.All(p, 216, b => new Bone(b));
-      MaterialIndex = N.I(p, 232);
+      int n = Native.I(p, 4);
+      nint faces = Native.P(p, 208);
+      Name = Native.S(p, 236);
+      Vertices = Native.A<Vector3D>(Native.P(p, 16), n);
+      Normals = Native.A<Vector3D>(Native.P(p, 24), n);
+      VertexColorChannels = [.. Enumerable.Range(0, 8).Select(i => Native.A<Color4D>(Native.P(p, 48 + i * 8), n))];
+      TextureCoordinateChannels = [.. Enumerable.Range(0, 8).Select(i => Native.A<Vector3D>(Native.P(p, 112 + i * 8), n))];
+      Faces = [.. Enumerable.Range(0, Native.I(p, 8)).Select(i => new Face(Native.A<int>(Native.P(faces + i * 16, 8), Native.I(faces + i * 16, 0))))];
+      Bones = Native.All(p, 216, b => new Bone(b));
+      MaterialIndex = Native.I(p, 232);
     }
   }
 
@@ -98,9 +98,9 @@ namespace Assimp
 
   public class Bone(nint p)
   {
-    public string Name = N.S(p, 0);
-    public VertexWeight[] VertexWeights = N.A<VertexWeight>(N.P(p, 1048), N.I(p, 1028));
-    public Matrix4x4 OffsetMatrix = N.At<Matrix4x4>(p, 1056);
+    public string Name = Native.S(p, 0);
+    public VertexWeight[] VertexWeights = Native.A<VertexWeight>(Native.P(p, 1048), Native.I(p, 1028));
+    public Matrix4x4 OffsetMatrix = Native.At<Matrix4x4>(p, 1056);
   }
 
   public class Material
@@ -110,7 +110,7 @@ namespace Assimp
     internal unsafe Material(nint p)
     {
       byte* s = stackalloc byte[1028];
-      if (N.aiGetMaterialString(p, "$tex.file", 1, 0, (nint)s) == 0) TextureDiffuse.FilePath = N.S((nint)s, 0);
+      if (Native.aiGetMaterialString(p, "$tex.file", 1, 0, (nint)s) == 0) TextureDiffuse.FilePath = Native.S((nint)s, 0);
     }
   }
 
@@ -118,27 +118,27 @@ namespace Assimp
 
   public class EmbeddedTexture(nint p)
   {
-    public string Filename = N.S(p, 32);
-    public bool IsCompressed = N.I(p, 4) == 0;
-    public byte[] CompressedData = N.I(p, 4) == 0 ? N.A<byte>(N.P(p, 24), N.I(p, 0)) : [];
+    public string Filename = Native.S(p, 32);
+    public bool IsCompressed = Native.I(p, 4) == 0;
+    public byte[] CompressedData = Native.I(p, 4) == 0 ? Native.A<byte>(Native.P(p, 24), Native.I(p, 0)) : [];
     public string CompressedFormatHint = Marshal.PtrToStringUTF8(p + 8)!;
   }
 
   public class Animation(nint p)
   {
-    public string Name = N.S(p, 0);
-    public double DurationInTicks = N.At<double>(p, 1032);
-    public double TicksPerSecond = N.At<double>(p, 1040);
-    public NodeAnimationChannel[] NodeAnimationChannels = N.All(p, 1048, c => new NodeAnimationChannel(c));
+    public string Name = Native.S(p, 0);
+    public double DurationInTicks = Native.At<double>(p, 1032);
+    public double TicksPerSecond = Native.At<double>(p, 1040);
+    public NodeAnimationChannel[] NodeAnimationChannels = Native.All(p, 1048, c => new NodeAnimationChannel(c));
     public int NodeAnimationChannelCount => NodeAnimationChannels.Length;
   }
 
   public class NodeAnimationChannel(nint p)
   {
-    public string NodeName = N.S(p, 0);
-    public VectorKey[] PositionKeys = N.A<VectorKey>(N.P(p, 1032), N.I(p, 1028));
-    public QuaternionKey[] RotationKeys = N.A<QuaternionKey>(N.P(p, 1048), N.I(p, 1040));
-    public VectorKey[] ScalingKeys = N.A<VectorKey>(N.P(p, 1064), N.I(p, 1056));
+    public string NodeName = Native.S(p, 0);
+    public VectorKey[] PositionKeys = Native.A<VectorKey>(Native.P(p, 1032), Native.I(p, 1028));
+    public QuaternionKey[] RotationKeys = Native.A<QuaternionKey>(Native.P(p, 1048), Native.I(p, 1040));
+    public VectorKey[] ScalingKeys = Native.A<VectorKey>(Native.P(p, 1064), Native.I(p, 1056));
     public int PositionKeyCount => PositionKeys.Length;
     public int RotationKeyCount => RotationKeys.Length;
     public int ScalingKeyCount => ScalingKeys.Length;
@@ -153,7 +153,7 @@ namespace Assimp
   public struct VectorKey { public double Time; public Vector3D Value; }
   public struct QuaternionKey { public double Time; public Quaternion Value; }
 
-  static unsafe class N
+  static unsafe class Native
   {
     const string Lib = "libassimp.so.5";
     [DllImport(Lib)] public static extern nint aiCreatePropertyStore();
